@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO.Ports;
 using System.Management;
 using System.Threading;
@@ -33,7 +33,7 @@ namespace TSoloManager.Communication
     {
         private Thread _worker;
         private bool _continueWork = false;
-        private Queue<ComMessage> _queue = new Queue<ComMessage>();
+        private ConcurrentQueue<ComMessage> _queue = new ConcurrentQueue<ComMessage>();
         private ComPort _port;
 
         public ComMessageQueue(ComPort port)
@@ -83,7 +83,7 @@ namespace TSoloManager.Communication
             {
                 if(_queue.Count > 0 && _port.SerialPort.IsOpen)
                 {
-                    var message = _queue.Dequeue();
+                    _queue.TryDequeue(out var message);
                     _port.TrySendReceive(ref message);
                 }
             }

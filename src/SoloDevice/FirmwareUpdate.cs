@@ -105,9 +105,8 @@ namespace TSoloManager.SoloDevice
                 {
                     byte[] buf = { data[i] };
                     _port.SerialPort.Write(buf, 0, 1);
-                    // BytesWritten is the index just sent, so the last report is data.Length - 1
-                    // and never equals BytesTotal.
-                    ProgressHandler?.Invoke(this, new FirmwareUpdateProgressEventArgs() { BytesTotal = data.Length, BytesWritten = i });
+                    // BytesWritten counts the bytes sent so far, so the last report equals BytesTotal.
+                    ProgressHandler?.Invoke(this, new FirmwareUpdateProgressEventArgs() { BytesTotal = data.Length, BytesWritten = i + 1 });
                 }
 
                 // Confirmation
