@@ -53,7 +53,7 @@ namespace System.Management
                 if (like != null && !(properties.TryGetValue(m.Groups[3].Value, out value) && like.IsMatch(value)))
                     continue;
                 result.Add(new ManagementObject(properties
-                    .Where(x => selected.Contains("*") || selected.Contains(x.Key, StringComparer.OrdinalIgnoreCase))
+                    .Where(x => selected.Contains(x.Key, StringComparer.OrdinalIgnoreCase))
                     .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase)));
             }
             return result;
@@ -70,10 +70,10 @@ namespace System.Management
             return properties;
         }
 
-        // WQL LIKE: % stands for any run of characters, _ for one; the match ignores case.
+        // WQL LIKE: % stands for any run of characters; the match ignores case.
         private static Regex LikeToRegex(string pattern)
         {
-            var body = string.Concat(pattern.Select(c => c == '%' ? ".*" : c == '_' ? "." : Regex.Escape(c.ToString())));
+            var body = string.Join(".*", pattern.Split('%').Select(Regex.Escape));
             return new Regex("^" + body + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
     }
