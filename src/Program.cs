@@ -136,9 +136,10 @@ namespace TSoloManager
             update.MessageHandler += (sender, args) => Console.WriteLine((args.IsError ? "Error: " : "") + args.Message);
             update.ProgressHandler += (sender, args) =>
             {
-                if (args.BytesWritten * 100 / args.BytesTotal == percent)
+                int now = args.BytesWritten * 100 / args.BytesTotal;
+                if (now == percent)
                     return;
-                percent = args.BytesWritten * 100 / args.BytesTotal;
+                percent = now;
                 Console.WriteLine($"{percent}% ({args.BytesWritten} of {args.BytesTotal} bytes)");
             };
             try
