@@ -2,13 +2,14 @@
 """Device stand-in: plays the device behind a Silicon Labs CP210x USB-to-UART bridge on a machine
 that has neither. Run as root in the folder the program runs in:
 
-    python3 solo_device.py COM3 [--bootloader]
+    python3 solo_device.py COM3 [--bootloader] [--no-echo]
 
 Plugging in opens a raw pseudo-terminal, links /dev/ttyUSB-COM3 (listed by Mono's GetPortNames) and
 ./COM3 (opened by SerialPort.Open) to it, and registers its PnP entity for the WMI stand-in.
 Ctrl-C or SIGTERM unplugs it. It answers the program's request lines from its own state, and after
 the reset request (or at once with --bootloader) it plays the bootloader and keeps the flashed image
-in COM3.img."""
+in COM3.img. With --no-echo its bootloader takes the pages without echoing them, as a failing
+device would."""
 import os
 import pty
 import select
@@ -81,7 +82,8 @@ def bootloader(master):
     while True:
         for _ in range(PAGE_SIZE):
             flashed.append(read_byte(master))
-            os.write(master, flashed[-1:])
+            if "--no-echo" not in sys.argv:
+                os.write(master, flashed[-1:])
         command = read_byte(master)
         while command not in b"oB":
             command = read_byte(master)

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using TSoloManager.Communication;
 using TSoloManager.SoloDevice;
 using Xunit;
@@ -72,11 +73,11 @@ namespace TSoloManager.Tests
             Unplug();
         }
 
-        private void Plug()
+        private void Plug(string options = "")
         {
             int from = _fixture.Output.Length;
             var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/solo_device.py");
-            _device = Process.Start(new ProcessStartInfo("python3", $"{script} {PortName}") { UseShellExecute = false });
+            _device = Process.Start(new ProcessStartInfo("python3", $"{script} {PortName} {options}") { UseShellExecute = false });
             Assert.Contains("Device connected on " + PortName, _fixture.WaitFor("Mode: ", from));
         }
 
@@ -164,10 +165,12 @@ namespace TSoloManager.Tests
         }
 
         [Fact]
-        public void UpdateFlashesTheFileDataPaddedToWholePages()
+        public void UpdateFlashesEachRecordAtItsAddressPaddedToWholePages()
         {
-            var data = Enumerable.Range(0, 600).Select(x => (byte)(x * 7)).ToArray();
+            var data = Enumerable.Range(0, 600).Select(x => x / 16 == 5 ? (byte)0xFF : (byte)(x * 7)).ToArray();
             var records = HexFile.DataRecords(data);
+            records.RemoveAt(5);
+            records.Reverse();
 
             Assert.Contains("Error: The EOF-Record does not match", Run("update " + HexFile.Write("noend.hex", records)));
             Assert.False(File.Exists(PortName + ".img"));
@@ -180,7 +183,7 @@ namespace TSoloManager.Tests
         }
 
         [Fact]
-        public void UpdateFailsWhenNoBootloaderAnswers()
+        public void UpdateFailsWhenTheBootloaderDoesNotAnswer()
         {
             var records = HexFile.DataRecords(new byte[16]);
             records.Add(HexFile.EndOfFile);
@@ -188,6 +191,12 @@ namespace TSoloManager.Tests
             var shown = Run($"update {HexFile.Write("small.hex", records)} noreset");
             Assert.Contains("Error: Unable to enter the bootloader!", shown);
             Assert.Contains("Firmware update failed.", shown);
+
+            Unplug();
+            Plug("--no-echo");
+            var update = Task.Run(() => Run("update " + HexFile.Write("small.hex", records)));
+            Assert.True(update.Wait(60000));
+            Assert.Contains("Error: Unable to write the firmware update!", update.Result);
         }
     }
 }

@@ -66,13 +66,11 @@ namespace TSoloManager.Tests
         public void FilesOutsideTheRulesAreRefusedBeforeTheDeviceIsTouched()
         {
             var record = HexFile.DataRecords(new byte[16])[0];
-            var tooLarge = HexFile.DataRecords(new byte[65536 + 16]);
-            tooLarge.Add(HexFile.EndOfFile);
 
             Assert.Equal("The EOF-Record does not match with physical Filelength!", Refused(record));
             Assert.Equal("The EOF-Record does not match with physical Filelength!", Refused(HexFile.EndOfFile, record));
             Assert.Equal("Extended segment addresses not implemented yet!", Refused(":020000021000EC", HexFile.EndOfFile));
-            Assert.Equal("Firmware content don't fit into the flash!", Refused(tooLarge.ToArray()));
+            Assert.Equal("Firmware content don't fit into the flash!", Refused(":20FFF000" + new string('0', 64) + "F1", HexFile.EndOfFile));
         }
     }
 }

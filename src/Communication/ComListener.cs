@@ -44,8 +44,10 @@ namespace TSoloManager.Communication
         }
         public void StopListen()
         {
-            // The loop sees this flag only between sleeps, so it can take up to a second to stop.
+            // The loop sees this flag only between sleeps, so this waits up to a second for it to
+            // stop before a new StartListen can start another.
             _threadRunning = false;
+            _worker?.Join();
         }
 
         public void DoWork()
@@ -70,22 +72,25 @@ namespace TSoloManager.Communication
 
         protected bool CheckComPort()
         {
-            var myDevice = new ManagementObjectSearcher("root\\cimv2",
-             "SELECT Name FROM Win32_PnPEntity WHERE Description LIKE '%Silicon Labs CP210x USB to UART Bridge%'");
-            IEnumerable<ManagementObject> devices = myDevice.Get().Cast<ManagementObject>();
-            if (devices.Any())
+            using (var myDevice = new ManagementObjectSearcher("root\\cimv2",
+             "SELECT Name FROM Win32_PnPEntity WHERE Description LIKE '%Silicon Labs CP210x USB to UART Bridge%'"))
+            using (var collection = myDevice.Get())
             {
-                foreach(var port in System.IO.Ports.SerialPort.GetPortNames())
+                IEnumerable<ManagementObject> devices = collection.Cast<ManagementObject>();
+                if (devices.Any())
                 {
-                    Regex r = new Regex("COM\\d+");
-                    Match m = r.Match(port);
-                    // A device matches a port when its PnP name ends in "(COMn)"; for example, a
-                    // name ending "(COM3)" matches port "COM3". The regex keeps only the "COMn"
-                    // part of each port name before comparing.
-                    if (m.Success && devices.Any(x => x["Name"].ToString().EndsWith(string.Format("({0})", m.Value))))
+                    foreach(var port in System.IO.Ports.SerialPort.GetPortNames())
                     {
-                        State.PortName = m.Value;
-                        return true;
+                        Regex r = new Regex("COM\\d+");
+                        Match m = r.Match(port);
+                        // A device matches a port when its PnP name ends in "(COMn)"; for example, a
+                        // name ending "(COM3)" matches port "COM3". The regex keeps only the "COMn"
+                        // part of each port name before comparing.
+                        if (m.Success && devices.Any(x => x["Name"].ToString().EndsWith(string.Format("({0})", m.Value))))
+                        {
+                            State.PortName = m.Value;
+                            return true;
+                        }
                     }
                 }
             }

@@ -112,9 +112,10 @@ namespace TSoloManager.SoloDevice
                 // Confirmation
                 int rx = 0;
                 byte[] flashpage = new byte[FLASH_PAGE_SIZE];
-                // This read has no retry limit, so it keeps waiting as long as the device does not
-                // echo all 256 bytes.
-                while (rx < FLASH_PAGE_SIZE)
+                // Each failed read waits for one ReadByte timeout, so the 20 failures bound the
+                // wait for the device to echo all 256 bytes.
+                int failures = 20;
+                while (rx < FLASH_PAGE_SIZE && failures > 0)
                 {
                     if(_port.TryReceiveByte(ref flashpage[rx]))
                     {
@@ -122,9 +123,12 @@ namespace TSoloManager.SoloDevice
                     }
                     else
                     {
+                        failures--;
                         Thread.Sleep(10);
                     }
                 }
+                if (rx < FLASH_PAGE_SIZE)
+                    return false;
 
                 if (!ValidateFlashPage(data, (FLASH_PAGE_SIZE * page), flashpage))
                     throw new InvalidOperationException($"Received data for flash page {page} is invalid!");
@@ -219,20 +223,24 @@ namespace TSoloManager.SoloDevice
             // https://en.wikipedia.org/wiki/Intel_HEX
             List<byte> list = new List<byte>();
             // Removes the ':' start code, so offsets follow the remaining hex text: length at 0,
-            // record type at 6 and data from 8.
+            // address at 2, record type at 6 and data from 8.
             var seq = content.Select(x => x.Replace(":", ""));
             int count = 0;
             foreach (string item in seq)
             {
                 byte length = Convert.ToByte(item.Substring(0, 2), 16);
+                int address = Convert.ToInt32(item.Substring(2, 4), 16);
                 byte type = Convert.ToByte(item.Substring(6, 2), 16);
 
                 count++;
                 if (type == 0)
                 {
+                    // Each record's data goes to its address; gaps stay 0xFF, as erased flash.
+                    while (list.Count < address + length)
+                        list.Add(0xFF);
                     for (int i = 0; i < length; i++)
                     {
-                        list.Add(Convert.ToByte(item.Substring(8 + (2 * i), 2), 16));
+                        list[address + i] = Convert.ToByte(item.Substring(8 + (2 * i), 2), 16);
                     }
                 }
                 else if (type == 0x01)

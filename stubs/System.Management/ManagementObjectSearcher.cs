@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string Root = "/tmp/wmi";
         private static readonly Regex Wql = new Regex(
@@ -24,7 +24,7 @@ namespace System.Management
             _query = query;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match m = Wql.Match(_query);
             if (!m.Success)
@@ -33,7 +33,7 @@ namespace System.Management
             var folder = Path.Combine(Root, _scope.Replace('\\', '/'), m.Groups[2].Value);
             var selected = m.Groups[1].Value.Split(',').Select(x => x.Trim()).ToList();
             var like = m.Groups[3].Success ? LikeToRegex(m.Groups[4].Value) : null;
-            var result = new List<ManagementObject>();
+            var result = new ManagementObjectCollection();
             if (!Directory.Exists(folder))
                 return result;
 
@@ -70,11 +70,23 @@ namespace System.Management
             return properties;
         }
 
+        public void Dispose()
+        {
+        }
+
         // WQL LIKE: % stands for any run of characters; the match ignores case.
         private static Regex LikeToRegex(string pattern)
         {
             var body = string.Join(".*", pattern.Split('%').Select(Regex.Escape));
             return new Regex("^" + body + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        }
+    }
+
+    // The stand-in holds no native handles, so there is nothing to release.
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 
