@@ -62,7 +62,7 @@ namespace TSoloManager.Communication
                         // This fires on every change, both connect and disconnect, and runs on the
                         // worker thread, so Windows Forms handlers must marshal to the UI thread.
                         // On disconnect, PortName keeps the last matched port.
-                        OnComPortConnected(State);
+                        OnComPortStateChange(State);
                     }
                 }
                 Thread.Sleep(1000);
@@ -72,9 +72,9 @@ namespace TSoloManager.Communication
 
         protected bool CheckComPort()
         {
-            using (var myDevice = new ManagementObjectSearcher("root\\cimv2",
+            using (var searcher = new ManagementObjectSearcher("root\\cimv2",
              "SELECT Name FROM Win32_PnPEntity WHERE Description LIKE '%Silicon Labs CP210x USB to UART Bridge%'"))
-            using (var collection = myDevice.Get())
+            using (var collection = searcher.Get())
             {
                 IEnumerable<ManagementObject> devices = collection.Cast<ManagementObject>();
                 if (devices.Any())
@@ -97,7 +97,7 @@ namespace TSoloManager.Communication
             return false;
         }
 
-        protected void OnComPortConnected(ComPortChangeEventArgs args)
+        protected void OnComPortStateChange(ComPortChangeEventArgs args)
         {
             if (ComPortStateChange != null)
             {
