@@ -72,7 +72,7 @@ namespace TSoloManager.Communication
 
         public bool TrySend(ref ComMessage message)
         {
-            bool Success = true;
+            bool success = true;
 
             try
             {
@@ -81,10 +81,10 @@ namespace TSoloManager.Communication
             catch (Exception e)
             {
                 message.LastError = e.Message;
-                Success = false;
+                success = false;
             }
 
-            return Success;
+            return success;
         }
 
         public void Send(ref ComMessage message)
