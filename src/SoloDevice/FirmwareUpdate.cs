@@ -178,9 +178,6 @@ namespace TSoloManager.SoloDevice
 
         private bool AwaitBootloader()
         {
-            ComMessage message = new ComMessage();
-            message.ResponseTimeout = 2000;
-
             int loops = 20;
             bool found = false;
             byte recv = 0;
